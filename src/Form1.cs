@@ -62,6 +62,7 @@ namespace velleDor
                   {
                       using (player = new SoundPlayer(stream))
                       {
+                          player.Load();
                           player.PlayLooping();
                       }
                   }
@@ -251,7 +252,7 @@ namespace velleDor
         {
             // Dynamically calculate the button size based on the window size
             int buttonWidth = this.ClientSize.Width / 2;  // 50% of window width
-            int buttonHeight = (int)(50 * this.ClientSize.Width / 800f); // Adjust button height based on window width
+            int buttonHeight = Math.Max((int)(50 * this.ClientSize.Width / 800f), this.playGameButton.PreferredSize.Height); // Adjust button height based on window width, no lower than AutoSize allows
             this.playGameButton.Size = new Size(buttonWidth, buttonHeight);
 
             // Center the button horizontally in the form
