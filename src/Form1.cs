@@ -108,6 +108,7 @@ namespace velleDor
                             }
                             else
                             {
+                                File.Delete(savePath); // an incomplete file would pass for the latest version
                                 MessageBox.Show(e.Error != null ? $"Download failed: {e.Error.Message}" : "Downloaded file is invalid or corrupted.", 
                                                 "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
@@ -344,8 +345,8 @@ namespace velleDor
         private async void playGameButton_Click(object sender, EventArgs e)
         {
             // URLs for the files
-            string newExeUrl = "https://patch-host.example/patcher/game_client.exe";
-            string versionUrl = "https://patch-host.example/patcher/version.json";
+            string newExeUrl = Properties.Settings.Default.PatcherBaseUrl + "game_client.exe";
+            string versionUrl = Properties.Settings.Default.PatcherBaseUrl + "version.json";
 
             // Local file paths
             string currentDirectory = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);

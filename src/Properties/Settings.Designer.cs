@@ -12,5 +12,14 @@ namespace velleDor.Properties {
                 return defaultInstance;
             }
         }
+        
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://patch-host.example/patcher/")]
+        public string PatcherBaseUrl {
+            get {
+                return ((string)(this["PatcherBaseUrl"]));
+            }
+        }
     }
 }
