@@ -45,7 +45,7 @@ namespace velleDor
                     throw new FileNotFoundException($"Resource '{resourceName}' not found.");
                 }
 
-                return Image.FromStream(stream);
+                return new Bitmap(Image.FromStream(stream)); // a copy, as an image from a stream needs the stream kept open
             }
         }
         
@@ -78,7 +78,7 @@ namespace velleDor
           }
         }
         
-        private void DownloadFileAsync(string url, string savePath)
+        private void DownloadFileAsync(string url, string savePath, string versionPath, string version)
         {
             downloadProgressBar.Visible = true;
             progressLabel.Visible = true;
@@ -102,13 +102,13 @@ namespace velleDor
                         {
                             if (e.Error == null && File.Exists(savePath))
                             {
+                                File.WriteAllText(versionPath, version); // Save the new version once its file is whole
                                 MessageBox.Show("Download complete!", "Success", MessageBoxButtons.OK, MessageBoxIcon.Information);
                                 System.Diagnostics.Process.Start(savePath);
                                 Application.Exit();
                             }
                             else
                             {
-                                File.Delete(savePath); // an incomplete file would pass for the latest version
                                 MessageBox.Show(e.Error != null ? $"Download failed: {e.Error.Message}" : "Downloaded file is invalid or corrupted.", 
                                                 "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                             }
@@ -163,7 +163,7 @@ namespace velleDor
             this.playGameButton = new Button();
             this.SuspendLayout();
             
-            this.aspectRatio = (float)ClientSize.Width / ClientSize.Height;
+            this.aspectRatio = 1.0f; // the square ClientSize set below
 
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
             
@@ -360,7 +360,16 @@ namespace velleDor
             // Get the current version from the version.txt file
             string currentVersion = File.Exists(localVersionPath) ? File.ReadAllText(localVersionPath).Trim() : "0";
             Console.WriteLine(currentVersion);
-            string serverVersion = await GetFileContentAsync(versionUrl);
+            string serverVersion;
+            try
+            {
+                serverVersion = await GetFileContentAsync(versionUrl);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Error checking the version: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             serverVersion = serverVersion.Trim();
             Console.WriteLine(serverVersion);
             newExeUrl = newExeUrl + "?v=" + serverVersion;
@@ -372,10 +381,7 @@ namespace velleDor
                 return;
             }
 
-            DownloadFileAsync(newExeUrl, newExePath);
-
-            // Save the new version
-            File.WriteAllText(localVersionPath, serverVersion);
+            DownloadFileAsync(newExeUrl, newExePath, localVersionPath, serverVersion);
 
             Console.WriteLine("Launching the new EXE...");
         }
